@@ -22,7 +22,7 @@ namespace Selsatia.LanGateway
 		/// </summary>
 		const int PollTime = 500000;
 		/// <summary>
-		/// The loop in Search starts at 1, so this count gives two broadcasts.
+		/// Number of search messages each search sends.
 		/// </summary>
 		const int SearchTimes = 3;
 		const int SearchWaitTime = 100;
@@ -37,6 +37,11 @@ namespace Selsatia.LanGateway
 		Thread thread;
 		
 		public static event EventHandler NewGatewayEvent;
+
+		/// <summary>
+		/// Address the search messages are sent to; the broadcast address unless set.
+		/// </summary>
+		public static IPAddress SearchAddress = IPAddress.Broadcast;
 
 		Dictionary<string, GatewayInfo> gateways;
 		Socket socket;
@@ -179,13 +184,12 @@ namespace Selsatia.LanGateway
 						
 						GatewayInfo info = GatewayInfo.Parse(ipaddress, message);
 						if (info.IsValid) {
-							if (!gateways.ContainsKey(info.ToString())) {
-								// The event is raised before the entry is stored, so a handler
-								// that reads Gateways at once does not see the new gateway yet.
-								RaiseNewGatewayEvent();
-							}
+							bool isNew = !gateways.ContainsKey(info.ToString());
 							
 							gateways[info.ToString()] = info;
+							if (isNew) {
+								RaiseNewGatewayEvent();
+							}
 						}
 					}
 				}
@@ -233,10 +237,10 @@ namespace Selsatia.LanGateway
 		
 		void Search()
 		{
-			EndPoint endpoint = new IPEndPoint(IPAddress.Broadcast, UdpPort);
+			EndPoint endpoint = new IPEndPoint(SearchAddress, UdpPort);
 			
 			// Each broadcast is followed by a short pause before the next.
-			for (int i = 1; i < SearchTimes; i++) {
+			for (int i = 0; i < SearchTimes; i++) {
 				if (socket != null) {
 					socket.SendTo(searchMessage, endpoint);
 				}

@@ -171,9 +171,7 @@ namespace Selsatia.LanGateway
 
         public GatewayProxy()
         {
-            tcpClient = new TcpClient();
-            tcpClient.ReceiveTimeout = Timeout;
-            tcpClient.SendTimeout = Timeout;
+            tcpClient = CreateTcpClient();
 
             readGatewayStatus = this.ReadGatewayStatus;
             readBool = this.ReadBool;
@@ -215,6 +213,8 @@ namespace Selsatia.LanGateway
                         this.CloseConnection();
                     }
 
+                    // A closed TcpClient can't connect again, so each connect gets a new one.
+                    tcpClient = CreateTcpClient();
                     tcpClient.Connect(hostname, port);
                     tcpStream = tcpClient.GetStream();
                 }
@@ -420,11 +420,17 @@ namespace Selsatia.LanGateway
         }
 
 
+        private static TcpClient CreateTcpClient()
+        {
+            TcpClient client = new TcpClient();
+            client.ReceiveTimeout = Timeout;
+            client.SendTimeout = Timeout;
+            return client;
+        }
+
         // Schließt Netzwerk Verbindung
         private void Close()
         {
-            // A TcpClient cannot be reused after Close, so any later ConnectTo on this proxy will
-            // fail.
             tcpClient.Close();
             tcpStream = null;
         }
