@@ -441,6 +441,8 @@ namespace LanAdapterConfig
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
+            if (GetIsChanged() && MessageBox.Show(tl("#mw.UnsavedChanges.Text"), tl("#mw.UnsavedChanges.Title"), MessageBoxButton.OKCancel) != MessageBoxResult.OK)
+                e.Cancel = true;
         }
 
         private void miNetwork_Click(object sender, RoutedEventArgs e)

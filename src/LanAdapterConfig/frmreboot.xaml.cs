@@ -195,7 +195,9 @@ namespace LanAdapterConfig
 
         private void btnCancel_Click(object sender, RoutedEventArgs e)
         {
-
+            myFindTimer.Enabled = false;
+            mySearchTimer.Enabled = false;
+            this.DialogResult = false;
         }
 
         # endregion
