@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using LanGateway;
 using Selsatia.LanGateway;
 using Xunit;
@@ -77,6 +78,26 @@ namespace Selsatia.Tests
         }
 
         [Fact]
+        public void StopReturnsWhileAHandlerReadsTheGateways()
+        {
+            ManualResetEvent entered = new ManualResetEvent(false);
+            EventHandler handler = delegate { entered.Set(); Thread.Sleep(200); Assert.True(GatewayManager.Count >= 0); };
+            GatewayManager.Clear();
+            GatewayManager.NewGatewayEvent += handler;
+            try
+            {
+                GatewayManager.BeginSearch();
+                Assert.True(entered.WaitOne(5000));
+                Assert.True(Task.Run(() => GatewayManager.Stop()).Wait(5000));
+            }
+            finally
+            {
+                GatewayManager.NewGatewayEvent -= handler;
+                GatewayManager.Start();
+            }
+        }
+
+        [Fact]
         public void NetworkSettingsAreReadBack()
         {
             GatewayProxy proxy = Connect();
@@ -114,6 +135,7 @@ namespace Selsatia.Tests
             Assert.Equal("1234abcd", proxy.GetTimezone(1));
             Assert.Equal(-210, proxy.GetUTCOffset(1));
             Assert.Equal(GatewayStatus.STATUS_OK, proxy.WeatherDataState());
+            Assert.Equal("GEE2900001", proxy.GetId(0));
         }
 
         [Fact]

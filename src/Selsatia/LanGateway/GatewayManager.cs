@@ -51,7 +51,10 @@ namespace Selsatia.LanGateway
 		/// </summary>
 		public static int Count {
 			get {
-				return GetInstance().gateways.Count;
+				GatewayManager self = GetInstance();
+				lock (self.gateways) {
+					return self.gateways.Count;
+				}
 			}
 		}
 		
@@ -61,11 +64,13 @@ namespace Selsatia.LanGateway
 		public static GatewayInfo[] Gateways {
 			get {
 				GatewayManager self = GetInstance();
-				GatewayInfo[] infos = new GatewayInfo[self.gateways.Count];
-				if (self.gateways.Count > 0) {
-					self.gateways.Values.CopyTo(infos, 0);
+				lock (self.gateways) {
+					GatewayInfo[] infos = new GatewayInfo[self.gateways.Count];
+					if (self.gateways.Count > 0) {
+						self.gateways.Values.CopyTo(infos, 0);
+					}
+					return infos;
 				}
-				return infos;
 			}
 		}
 		
@@ -76,9 +81,9 @@ namespace Selsatia.LanGateway
 		public static void Start()
 		{
 			GatewayManager self = GetInstance();
-			// The type object serves as the shared lock for starting, stopping and creating the
-			// singleton.
-			lock (typeof(GatewayManager)) {
+			// The instance serves as the lock for starting and stopping; the type object, which
+			// GetInstance takes, stays free while Stop waits for the listener thread.
+			lock (self) {
 				if (!self.isRunning) {
 					self.doSearch = true;
 					self.isRunning = true;
@@ -96,7 +101,7 @@ namespace Selsatia.LanGateway
 		public static void Stop()
 		{
 			GatewayManager self = GetInstance();
-			lock (typeof(GatewayManager)) {
+			lock (self) {
 				if (self.isRunning) {
 					self.isRunning = false;
 					// Join waits at most about one poll interval, because the loop checks
@@ -114,9 +119,11 @@ namespace Selsatia.LanGateway
 		public static GatewayInfo Get(string serial)
 		{
 			GatewayManager self = GetInstance();
-			// The dictionary is filled by the listener thread without locking.
-			if (self.gateways.ContainsKey(serial)) {
-				return self.gateways[serial];
+			// The dictionary is filled by the listener thread, so it is read under its lock.
+			lock (self.gateways) {
+				if (self.gateways.ContainsKey(serial)) {
+					return self.gateways[serial];
+				}
 			}
 			return GatewayInfo.Invalid;
 		}
@@ -125,9 +132,11 @@ namespace Selsatia.LanGateway
 		{
 			GatewayManager self = GetInstance();
 			
-			foreach (GatewayInfo gateway in self.gateways.Values) {
-				if (gateway.IpAddress.Equals(ip)) {
-					return gateway;
+			lock (self.gateways) {
+				foreach (GatewayInfo gateway in self.gateways.Values) {
+					if (gateway.IpAddress.Equals(ip)) {
+						return gateway;
+					}
 				}
 			}
 			
@@ -141,7 +150,9 @@ namespace Selsatia.LanGateway
 		
 		public static void Clear()
 		{
-			GetInstance().gateways.Clear();
+			lock (GetInstance().gateways) {
+				GetInstance().gateways.Clear();
+			}
 			GetInstance().RaiseNewGatewayEvent();
 		}
 		
@@ -184,9 +195,12 @@ namespace Selsatia.LanGateway
 						
 						GatewayInfo info = GatewayInfo.Parse(ipaddress, message);
 						if (info.IsValid) {
-							bool isNew = !gateways.ContainsKey(info.ToString());
-							
-							gateways[info.ToString()] = info;
+							bool isNew;
+							lock (gateways) {
+								isNew = !gateways.ContainsKey(info.ToString());
+								
+								gateways[info.ToString()] = info;
+							}
 							if (isNew) {
 								RaiseNewGatewayEvent();
 							}

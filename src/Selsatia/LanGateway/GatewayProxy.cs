@@ -255,10 +255,6 @@ namespace Selsatia.LanGateway
             {
                 return GatewayStatus.ERROR_TIMEOUT;
             }
-            finally
-            {
-                Close();
-            }
         }
 
 

@@ -73,8 +73,8 @@ namespace Selsatia.Localize
                 // was and keys pass through untranslated.
                 try
                 {
-                    XmlReader xml = XmlReader.Create(_xmlFile);			
-                    loadXmlData(xml);
+                    using (XmlReader xml = XmlReader.Create(_xmlFile))
+                        loadXmlData(xml);
                 }
                 catch (Exception ex)
                 {

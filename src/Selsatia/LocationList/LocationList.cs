@@ -51,21 +51,19 @@ namespace Selsatia.LocationList
         {
             LocationList result = null;
 
-            Stream stream = null;
+            XmlTextReader xmlReader = null;
 
             try
             {      
                 string s = CTranslate.translate("#locationlist");
 
-                XmlTextReader xmlReader = new XmlTextReader(s);
+                xmlReader = new XmlTextReader(s);
                 // DTDs are ignored, so a DOCTYPE in the file does not stop deserialization.
                 xmlReader.DtdProcessing = DtdProcessing.Ignore;
 
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(LocationList));
 
                 result = (LocationList)xmlSerializer.Deserialize(xmlReader);
-
-                xmlReader.Close();
             }
             catch (Exception e)
             {
@@ -76,9 +74,9 @@ namespace Selsatia.LocationList
             }
             finally
             {
-                if (stream != null)
+                if (xmlReader != null)
                 {
-                    stream.Close();
+                    xmlReader.Close();
                 }
             }
 
