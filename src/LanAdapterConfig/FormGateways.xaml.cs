@@ -129,9 +129,8 @@ namespace LanAdapterConfig
                 myClearCounter = ClearInterval;
             }
 
-            // This touches only myGateways, which is not bound, so it runs here on the timer
-            // thread.
-            UpdateGatewayList();
+            // myGateways is also updated and emptied on the UI thread, so this runs there too.
+            this.Dispatcher.Invoke(DispatcherPriority.Normal, dlgUpdateGatewayList);
 
             GatewayManager.BeginSearch();
 
@@ -249,7 +248,19 @@ namespace LanAdapterConfig
 
         private void lvGateway_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            this.DialogResult = true;
+            if (lvGateway.SelectedItems.Count > 0)
+            {
+                this.DialogResult = true;
+            }
+        }
+
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            // A tick already running restarts the timer once more, but without a handler that
+            // tick does nothing.
+            myTimer.Elapsed -= onTimer;
+            myTimer.Enabled = false;
+            GatewayManager.NewGatewayEvent -= OnNewGatewayHandler;
         }
     }
 }

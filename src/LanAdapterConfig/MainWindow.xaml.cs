@@ -40,9 +40,9 @@ namespace LanAdapterConfig
             if (!isNetworkAvailable(false))
             {
                 MessageBox.Show(CTranslate.translate("#mw.noNetwork.Text"), CTranslate.translate(tl("#mw.ProductName")));
-                // Close inside the constructor does not return, so InitializeApplication still
-                // runs.
+                // Close does not leave the constructor, so it returns here before the start.
                 this.Close();
+                return;
             }
 
             InitializeApplication();
@@ -188,6 +188,10 @@ namespace LanAdapterConfig
                         remoteDisplayControl.TimeZone = gatewayProxy.GetTimezone(1);
                         remoteDisplayControl.IsChanged = false;
                     }
+                }
+                catch
+                {
+                    lblStatus.Content = CTranslate.translate("#mw.not_connected") + ": " + gatewayInfo.ToString();
                 }
                 finally
                 {
@@ -525,7 +529,7 @@ namespace LanAdapterConfig
 
             String actionPath = "";
             if (!String.IsNullOrEmpty(application))
-                actionPath = Microsoft.Win32.Registry.GetValue("HKEY_CLASSES_ROOT\\" + application + "\\SHELL\\Open\\COMMAND", "", " ").ToString();
+                actionPath = Convert.ToString(Microsoft.Win32.Registry.GetValue("HKEY_CLASSES_ROOT\\" + application + "\\SHELL\\Open\\COMMAND", "", " "));
             if (!String.IsNullOrEmpty(actionPath))
                 array = actionPath.Split('"');
             else
@@ -539,6 +543,7 @@ namespace LanAdapterConfig
                 proc.StartInfo.Arguments = "\"" + _pdf + "\"";
                 proc.StartInfo.UseShellExecute = true;
                 proc.Start();
+                proc.Dispose();
                 return true;
             } 
             return false;

@@ -65,8 +65,8 @@ namespace LanAdapterConfig
         private void onFindTimer(object source, ElapsedEventArgs e)
         {
             Dispatcher.Invoke(DispatcherPriority.Normal, dlgUpdateView);
-            myTime--;
-            if (myTime == 0)
+            // Ticks may overlap on pool threads, so the count is decremented atomically.
+            if (System.Threading.Interlocked.Decrement(ref myTime) == 0)
             {
                 this.Dispatcher.Invoke(DispatcherPriority.Normal, dlgQuit);
             }

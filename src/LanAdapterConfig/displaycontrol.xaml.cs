@@ -182,6 +182,8 @@ namespace LanAdapterConfig
                             {
                                 acbCities.SelectedItem = city;
                                 cbxCities.SelectedItem = city;
+                                // Selecting in code opens the drop-down in cbxCities_SelectionChanged.
+                                cbxCities.IsDropDownOpen = false;
                                 cbxPostal.ItemsSource = city.PostalCodes;
                                 // IndexOf returns -1 when the postal code is not in the city,
                                 // which leaves the combo box with no selection.

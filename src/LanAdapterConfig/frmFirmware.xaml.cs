@@ -264,10 +264,17 @@ namespace LanAdapterConfig
             socket.ReceiveTimeout = 2000;
             EndPoint ep = new IPEndPoint(IPAddress.Parse(ip), ServerPort);
 
-            for (int i = 0; i < frames.Count; i++)
+            try
             {
-                byte[] frame = frames[i];
-                SendFrame(socket, ep, i, frame);
+                for (int i = 0; i < frames.Count; i++)
+                {
+                    byte[] frame = frames[i];
+                    SendFrame(socket, ep, i, frame);
+                }
+            }
+            finally
+            {
+                socket.Close();
             }
         }
 

@@ -48,6 +48,9 @@ namespace LanAdapterConfig
             // The adapter is rebooted before the gateway list is cleared, so that the entry found
             // afterwards comes from the restarted device.
             Reboot();
+            // A failed reboot has closed the dialog already, so nothing is searched.
+            if (this.DialogResult == false)
+                return;
             GatewayManager.Clear();
             // Blocks the UI thread for one second so the adapter has time to go offline before
             // searching begins.
@@ -102,6 +105,9 @@ namespace LanAdapterConfig
 
         private void Quit()
         {
+            // A find callback queued before the timers stopped, or after Cancel, ends here.
+            if (myFindTimer.Enabled == false)
+                return;
             myFindTimer.Enabled = false;
             mySearchTimer.Enabled = false;
             // Six one-second pauses (about 6 s) let the adapter finish starting before the portal
@@ -111,6 +117,9 @@ namespace LanAdapterConfig
                 System.Threading.Thread.Sleep(WaitTime);
                 this.Dispatcher.Invoke(DispatcherPriority.ApplicationIdle,(SimpleDelegate)dlgUpdateView);
             }
+            // Cancel or the close button may have closed the dialog during the pauses.
+            if (this.IsVisible == false)
+                return;
             if (CheckPortalAccess() == false)
             {
                 MessageBox.Show (CTranslate.translate ("#mw.NoConnectionToPortal.Text"),
