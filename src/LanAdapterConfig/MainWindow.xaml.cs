@@ -214,11 +214,11 @@ namespace LanAdapterConfig
             // Gives GatewayManager a second to discover boxes before Count is read.
             Thread.Sleep(1000);
 			if (GatewayManager.Count == 1)
-				ready = LoadGatwayOptions(GatewayManager.Gateways[0]);
+				ready = LoadGatewayOptions(GatewayManager.Gateways[0]);
 			
             // Second try at a single gateway before falling back to the selection dialog.
             if (!ready && GatewayManager.Count == 1)
-				ready = LoadGatwayOptions(GatewayManager.Gateways[0]);
+				ready = LoadGatewayOptions(GatewayManager.Gateways[0]);
 
 			if (!ready)
 				if (!ChangeGateway()) 
@@ -238,13 +238,13 @@ namespace LanAdapterConfig
             frmGateways.ShowDialog();
             if (frmGateways.DialogResult.HasValue == true && frmGateways.DialogResult.GetValueOrDefault() == true)
             {
-                return LoadGatwayOptions(frmGateways.Gateway);
+                return LoadGatewayOptions(frmGateways.Gateway);
             }
             return false;
 		}
 
 
-        private bool LoadGatwayOptions(GatewayInfo _gatewayInfo)
+        private bool LoadGatewayOptions(GatewayInfo _gatewayInfo)
         {
             bool ok = false;
             GatewayProxy gatewayProxy = null;

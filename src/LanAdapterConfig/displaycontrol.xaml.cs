@@ -20,7 +20,7 @@ namespace LanAdapterConfig
         /// id.
         /// </summary>
         private const char ForecastModeMinMax           = '0';
-        private const char ForecaseModeAvgRainProbability = '1';
+        private const char ForecastModeAvgRainProbability = '1';
         private const char ForecastModeAvgHumidity      = '2';
         private const char ForecastModeAvgWindSpeed     = '3';
 
@@ -72,7 +72,7 @@ namespace LanAdapterConfig
         {
             rbMinMax.Tag = ForecastModeMinMax;
             rbTempHumidity.Tag = ForecastModeAvgHumidity;
-            rbTempRainProbability.Tag = ForecaseModeAvgRainProbability;
+            rbTempRainProbability.Tag = ForecastModeAvgRainProbability;
             rbTempWindSpeed.Tag = ForecastModeAvgWindSpeed;
             
             radioButtons = new RadioButton[] { rbMinMax, rbTempHumidity, rbTempRainProbability, rbTempWindSpeed };

@@ -230,7 +230,7 @@ namespace LanAdapterConfig
         private GatewayInfo FindGateway(string value)
         {
             Log(CTranslate.translate("#fu.searchGateway"));
-            const int serchTryMax = 3;
+            const int searchTryMax = 3;
             const int searchTime = 3000;
             int searchTry = 0;
             IPAddress ip;
@@ -238,7 +238,7 @@ namespace LanAdapterConfig
             if (IPAddress.TryParse(value, out ip))
             {
                 info = GatewayManager.Get(ip);
-                while (info.IsValid == false && searchTry < serchTryMax)
+                while (info.IsValid == false && searchTry < searchTryMax)
                 {
                     GatewayManager.BeginSearch();
                     searchTry++;

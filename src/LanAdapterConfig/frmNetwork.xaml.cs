@@ -161,7 +161,7 @@ namespace LanAdapterConfig
 		{
 			if (!condition) {
 				MessageBox.Show(message, CTranslate.translate("#ne.ValidationError.Title"));
-				throw new System.Exception("Asserion failed");
+				throw new System.Exception("Assertion failed");
 			}
 		}
 		

@@ -379,9 +379,9 @@ namespace Selsatia.LanGateway
 
 
         // Frage des LAN Gateway nach der Id
-        public string GetId(int diplayId)
+        public string GetId(int displayId)
         {
-            return (string)RunCommand(GatewayCommand.GET_ID, new object[] {diplayId}, readString);
+            return (string)RunCommand(GatewayCommand.GET_ID, new object[] {displayId}, readString);
         }
 
         // Frage des LAN Gateway nach dem UTCOffset
