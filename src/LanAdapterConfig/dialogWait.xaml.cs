@@ -39,7 +39,7 @@ namespace LanAdapterConfig
             dlgQuit = new SimpleDelegate(Quit);
             myTickTimer = new Timer(100);
             myTickTimer.AutoReset = true;
-            myTickTimer.Elapsed += new ElapsedEventHandler(onFindTimer);
+            myTickTimer.Elapsed += new ElapsedEventHandler(onTickTimer);
             myTime = _time * 10;
             pBar.Maximum = myTime;
         }
@@ -62,7 +62,7 @@ namespace LanAdapterConfig
         /// Elapsed fires on a thread-pool thread. The UI change and the closing are therefore
         /// marshalled to the dispatcher.
         /// </summary>
-        private void onFindTimer(object source, ElapsedEventArgs e)
+        private void onTickTimer(object source, ElapsedEventArgs e)
         {
             Dispatcher.Invoke(DispatcherPriority.Normal, dlgUpdateView);
             // Ticks may overlap on pool threads, so the count is decremented atomically.
