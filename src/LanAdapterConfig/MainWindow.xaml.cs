@@ -39,7 +39,7 @@ namespace LanAdapterConfig
             // Only checks that some interface is up, not that the box or portal can be reached.
             if (!isNetworkAvailable(false))
             {
-                MessageBox.Show(CTranslate.translate("#mw.noNetwork.Text"), CTranslate.translate(tl("#mw.ProductName")));
+                MessageBox.Show(CTranslate.translate("#mw.noNetwork.Text"), tl("#mw.ProductName"));
                 // Close does not leave the constructor, so it returns here before the start.
                 this.Close();
                 return;
@@ -535,10 +535,10 @@ namespace LanAdapterConfig
             else
                 ok = false;
             
-            if (ok && array.Length > 1 && System.IO.File.Exists(array[1].ToString()))
+            if (ok && array.Length > 1 && System.IO.File.Exists(array[1]))
             {
                 Process proc = new Process();
-                proc.StartInfo.FileName = array[1].ToString();
+                proc.StartInfo.FileName = array[1];
                 proc.StartInfo.WorkingDirectory = "";
                 proc.StartInfo.Arguments = "\"" + _pdf + "\"";
                 proc.StartInfo.UseShellExecute = true;

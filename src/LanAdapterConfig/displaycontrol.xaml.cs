@@ -268,10 +268,9 @@ namespace LanAdapterConfig
             get
             {
                 TimeZoneInfo timeZone = (TimeZoneInfo)cbxTimezone.SelectedItem;
-                TimeSpan ts = timeZone.BaseUtcOffset;
                 // Only the base offset is used, so daylight saving time is ignored. For example,
                 // UTC+05:30 gives 5*60+30 = 330 and UTC-03:30 gives -180-30 = -210.
-                return ts.Hours * 60 + timeZone.BaseUtcOffset.Minutes;
+                return timeZone.BaseUtcOffset.Hours * 60 + timeZone.BaseUtcOffset.Minutes;
             }
         }
         
@@ -420,8 +419,7 @@ namespace LanAdapterConfig
             }
             else
             {
-                bool returnb = (acbCountries.SelectedItem != null && cbxCities.SelectedItem != null && cbxPostal.SelectedItem != null || acbCountries.SelectedItem == null);
-                return returnb;
+                return (acbCountries.SelectedItem != null && cbxCities.SelectedItem != null && cbxPostal.SelectedItem != null || acbCountries.SelectedItem == null);
             }
         }
 

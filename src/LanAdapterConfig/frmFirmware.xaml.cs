@@ -138,7 +138,7 @@ namespace LanAdapterConfig
                     throw new Exception("Fehler: ungültige IP-Adresse");
                 }
                 
-                this.gatewayInfo = FindGateway(value);;
+                this.gatewayInfo = FindGateway(value);
                 if (info.IsValid == false)
                 {
                     throw new Exception("Fehler: Gateway nicht gefunden");
@@ -268,8 +268,7 @@ namespace LanAdapterConfig
             {
                 for (int i = 0; i < frames.Count; i++)
                 {
-                    byte[] frame = frames[i];
-                    SendFrame(socket, ep, i, frame);
+                    SendFrame(socket, ep, i, frames[i]);
                 }
             }
             finally

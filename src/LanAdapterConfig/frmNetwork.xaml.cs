@@ -72,7 +72,7 @@ namespace LanAdapterConfig
 					edDefaultGateway.Text = gateway.GetDefaultGateway().ToString();
 					edFirstDNS.Text = gateway.GetDNSServer().ToString();
 					edSecondDNS.Text = gateway.GetAltDNSServer().ToString();
-					edNtpServer.Text = gateway.GetNTPServer().ToString();
+					edNtpServer.Text = gateway.GetNTPServer();
 					cbxUseDHCP.IsChecked = gateway.GetUseDHCP();
 					
 					// Filling the text boxes raises TextChanged, which sets the flag, so it is

@@ -95,11 +95,11 @@ namespace LanAdapterConfig
                 gatewayInfo = gwInfo;
                 // The UI is updated through the Dispatcher because timer callbacks do not run on
                 // the UI thread.
-                this.Dispatcher.Invoke(DispatcherPriority.Normal,(SimpleDelegate)dlgQuit);
+                this.Dispatcher.Invoke(DispatcherPriority.Normal,dlgQuit);
             }
             else
             {    
-               this.Dispatcher.Invoke(DispatcherPriority.Normal, (SimpleDelegate)dlgUpdateView);
+               this.Dispatcher.Invoke(DispatcherPriority.Normal, dlgUpdateView);
             }
         }
 
@@ -115,7 +115,7 @@ namespace LanAdapterConfig
             for (int iCntr = 0; iCntr < 6; iCntr++)
             {
                 System.Threading.Thread.Sleep(WaitTime);
-                this.Dispatcher.Invoke(DispatcherPriority.ApplicationIdle,(SimpleDelegate)dlgUpdateView);
+                this.Dispatcher.Invoke(DispatcherPriority.ApplicationIdle,dlgUpdateView);
             }
             // Cancel or the close button may have closed the dialog during the pauses.
             if (this.IsVisible == false)

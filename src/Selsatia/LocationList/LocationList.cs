@@ -55,9 +55,7 @@ namespace Selsatia.LocationList
 
             try
             {      
-                string s = CTranslate.translate("#locationlist");
-
-                xmlReader = new XmlTextReader(s);
+                xmlReader = new XmlTextReader(CTranslate.translate("#locationlist"));
                 // DTDs are ignored, so a DOCTYPE in the file does not stop deserialization.
                 xmlReader.DtdProcessing = DtdProcessing.Ignore;
 
